@@ -1,0 +1,71 @@
+using System.Collections;
+using System.Diagnostics.CodeAnalysis;
+
+namespace ElviLor.Enc.Net.UI;
+
+public class SharedDictionary<TKey, TValue> : IDictionary<TKey, TValue> where TKey : notnull
+{
+    private List<TValue> values = new();
+    private Dictionary<TKey, TValue> keys = new();
+    public TValue this[TKey key] { get => (keys as IDictionary<TKey, TValue>)[key]; set => (keys as IDictionary<TKey, TValue>)[key] = value; }
+
+    public ICollection<TKey> Keys => (keys as IDictionary<TKey, TValue>).Keys;
+    public ICollection<TValue> Values => (keys as IDictionary<TKey, TValue>).Values;
+
+    public IEnumerable<TValue> Slice(int start, int end)
+    {
+        if( values.Count == 0 ) yield break;
+        if( start > values.Count ) start = values.Count;
+        var endOffset = Math.Min(start + end, values.Count);
+        for( var i = start; i < endOffset; i++ ) yield return values[i];
+    }
+
+    public int Count => (keys as ICollection<KeyValuePair<TKey, TValue>>).Count;
+    public bool IsReadOnly => (keys as ICollection<KeyValuePair<TKey, TValue>>).IsReadOnly;
+
+    public void Add(TKey key, TValue value)
+    {
+        (keys as IDictionary<TKey, TValue>).Add(key, value);
+        values.Add(value);
+    }
+
+    public void Add(KeyValuePair<TKey, TValue> item)
+    {
+        (keys as ICollection<KeyValuePair<TKey, TValue>>).Add(item);
+        values.Add(item.Value);
+    }
+
+    public void Clear()
+    {
+        values.Clear();
+        (keys as ICollection<KeyValuePair<TKey, TValue>>).Clear();
+    }
+
+    public bool Contains(KeyValuePair<TKey, TValue> item) => (keys as ICollection<KeyValuePair<TKey, TValue>>).Contains(item);
+
+    public bool ContainsKey(TKey key) => (keys as IDictionary<TKey, TValue>).ContainsKey(key);
+
+    public void CopyTo(KeyValuePair<TKey, TValue>[] array, int arrayIndex) => (keys as ICollection<KeyValuePair<TKey, TValue>>).CopyTo(array, arrayIndex);
+
+    public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => (keys as IEnumerable<KeyValuePair<TKey, TValue>>).GetEnumerator();
+
+    public bool Remove(TKey key)
+    {
+        if( keys.Remove(key, out var item) )
+        {
+            values.Remove(item);
+            return true;
+        }
+        return false;
+    }
+
+    public bool Remove(KeyValuePair<TKey, TValue> item)
+    {
+        values.Remove(item.Value);
+        return (keys as ICollection<KeyValuePair<TKey, TValue>>).Remove(item);
+    }
+
+    public bool TryGetValue(TKey key, [MaybeNullWhen(false)] out TValue value) => (keys as IDictionary<TKey, TValue>).TryGetValue(key, out value);
+
+    IEnumerator IEnumerable.GetEnumerator() => (keys as IEnumerable).GetEnumerator();
+}
