@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
 using System.Text;
 using System.Windows.Data;
 
@@ -72,6 +74,38 @@ public partial class MonitoringViewModel : DisposableViewModelBase {
         StatsCollectionView = CollectionViewSource.GetDefaultView(Stats);
 
         InitializeMonitoring();
+    }
+
+    /// <summary>
+    /// 통계 필터를 걸고, 모니터링 유닛의 메시지·이벤트·통계를 BatchInterval 단위로 모아 UI 스레드에서 반영합니다.
+    /// </summary>
+    private void InitializeMonitoring() {
+
+        StatsCollectionView.Filter = OnStatsFilterChanged;
+
+        IScheduler scheduler = Schedulers.DispatcherScheduler.Current;
+
+        monitoringUnit.Messages.Buffer(BatchInterval)
+                      .Where(batch => batch.Count > 0)
+                      .ObserveOn(scheduler)
+                      .SubscribeSafe(OnHistoryItemReceived, DisposeToken, nameof(MonitoringViewModel));
+
+        monitoringUnit.Events.Buffer(BatchInterval)
+                      .Where(batch => batch.Count > 0)
+                      .ObserveOn(scheduler)
+                      .SubscribeSafe(OnEventReceived, DisposeToken, nameof(MonitoringViewModel));
+
+        monitoringUnit.StatsUpdated.Buffer(BatchInterval)
+                      .Where(batch => batch.Count > 0)
+                      .ObserveOn(scheduler)
+                      .SubscribeSafe(batch => {
+
+                          foreach (IMonitoringStats stats in batch.Distinct().Where(stats => !Stats.Contains(stats))) {
+                              Stats.Add(stats);
+                          }
+
+                          StatsCollectionView.Refresh();
+                      }, DisposeToken, nameof(MonitoringViewModel));
     }
 
     partial void OnStatsFilterTextChanged(string value) {

@@ -89,6 +89,8 @@ public partial class SimulatorPubViewModel : DisposableViewModelBase
         object sample = Activator.CreateInstance(unit.OutputType)!;
 
         unit.Output = sample;
+
+        this.InvalidateSampleScript(unit);
     }
 
     [RelayCommand]
@@ -168,7 +170,7 @@ public partial class SimulatorPubViewModel : DisposableViewModelBase
 
         this.BriefCollectionView = CollectionViewSource.GetDefaultView(this.SimulationUnitBrief.Values);
 
-        this.BriefCollectionView.SortDescriptions.Add(new SortDescription(nameof(SimulationUnitBrief.Name), ListSortDirection.Ascending));
+        this.BriefCollectionView.SortDescriptions.Add(new SortDescription(nameof(Net.SimulationUnitBrief.Name), ListSortDirection.Ascending));
 
         this.BriefCollectionView.Filter = (obj) => obj is SimulationUnitBrief brief
             && (string.IsNullOrWhiteSpace(this.FilterText) || brief.Name.Contains(this.FilterText, StringComparison.CurrentCultureIgnoreCase));

@@ -465,7 +465,7 @@ public partial class PropertyNode : ObservableObject, IPropertyNode, IDisposable
                 _isVirtualElement = true
             };
             node.GetValue = () => ((Array)Source!).GetValue(indices);
-            node.SetValue = value => ((Array)Source!).SetValue(value, indices);
+            node.SetValue = value => ((Array)Source!).SetValue(value.ConvertTo(elementType!, CultureInfo.CurrentCulture), indices);
             node.InitializeNode();
             fresh[linear] = node;
             result.Add(node);
@@ -522,7 +522,7 @@ public partial class PropertyNode : ObservableObject, IPropertyNode, IDisposable
                     DeclaredType = elementType
                 };
                 node.GetValue = () => ((Array)Source!).GetValue(index);
-                node.SetValue = value => ((Array)Source!).SetValue(value, index);
+                node.SetValue = value => ((Array)Source!).SetValue(value.ConvertTo(elementType!, CultureInfo.CurrentCulture), index);
                 yield return node;
             }
         }

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ElviLor.Enc.Net.UIModel;
 
 namespace ElviLor.Enc.Net.UI.Models;
 

@@ -1,0 +1,6 @@
+namespace ElviLor.Enc.Net;
+
+public partial class RecorderSettingView
+{
+    public RecorderSettingView() => InitializeComponent();
+}

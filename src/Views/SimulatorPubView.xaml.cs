@@ -1,0 +1,6 @@
+namespace ElviLor.Enc.Net;
+
+public partial class SimulatorPubView
+{
+    public SimulatorPubView() => InitializeComponent();
+}
