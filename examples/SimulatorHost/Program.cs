@@ -57,7 +57,7 @@ public static class Program
         SimulatorBoundaryRegistration.RegisterTypes(services);
         ContainerProvider.Provider = services.BuildServiceProvider();
 
-        var app = new Application();
+        var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
         app.Startup += (_, _) => new Window
         {
             Title = "ElviLor Simulator",

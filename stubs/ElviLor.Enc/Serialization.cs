@@ -123,9 +123,13 @@ public static class RentedBuffer
 
         public void Advance(int count) => written += count;
 
-        public Memory<T> GetMemory(int sizeHint = 0) => array.AsMemory(Ensure(sizeHint));
+        public Memory<T> GetMemory(int sizeHint = 0)
+        {
+            Ensure(sizeHint);
+            return array.AsMemory(written);
+        }
 
-        public Span<T> GetSpan(int sizeHint = 0) => array.AsSpan(Ensure(sizeHint));
+        public Span<T> GetSpan(int sizeHint = 0) => GetMemory(sizeHint).Span;
 
         public void Reset() => written = 0;
 
@@ -141,7 +145,7 @@ public static class RentedBuffer
             }
         }
 
-        private int Ensure(int sizeHint)
+        private void Ensure(int sizeHint)
         {
             if (array.Length - written < Math.Max(sizeHint, 1))
             {
@@ -150,8 +154,6 @@ public static class RentedBuffer
                 ArrayPool<T>.Shared.Return(array, clearOnReturn);
                 array = larger;
             }
-
-            return written;
         }
 
         private sealed class View(Buffer<T> owner) : IReadOnlyRentedBuffer<T>
