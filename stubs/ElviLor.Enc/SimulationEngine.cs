@@ -139,7 +139,11 @@ public sealed class SimulationEngine : ISimulationEngine, IDisposable
     }
 
     public Task HandleAsync(ITransport transport, ISimulationUnit unit) =>
-        Task.Run(() => Publish(Find(unit), CurrentOutput(Find(unit)), transport.TransportChannelType));
+        Task.Run(() =>
+        {
+            var publisher = Find(unit);
+            Publish(publisher, CurrentOutput(publisher), transport.TransportChannelType);
+        });
 
     public Task WriteAsync(ITransport transport, object? sample, ISimulationUnit unit) =>
         Task.Run(() =>
