@@ -76,7 +76,6 @@ public sealed class SimulationEngine : ISimulationEngine, IDisposable
     public SimulationEngine(IEnumerable<SimulationUnit> units, IEnumerable<ITransport> transports)
     {
         this.units = [.. units];
-        SimulationUnits = [.. this.units];
         Transports = [.. transports];
         RecordingUnits =
         [
@@ -87,7 +86,7 @@ public sealed class SimulationEngine : ISimulationEngine, IDisposable
         ];
     }
 
-    public IReadOnlyList<ISimulationUnit> SimulationUnits { get; }
+    public IReadOnlyList<ISimulationUnit> SimulationUnits => units;
 
     public IReadOnlyList<IRecordingUnit> RecordingUnits { get; }
 
