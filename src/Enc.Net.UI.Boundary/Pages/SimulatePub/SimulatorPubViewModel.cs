@@ -120,6 +120,9 @@ public partial class SimulatorPubViewModel : DisposableViewModelBase
             return;
         }
 
+        // 데이터 뷰에 보이는 샘플(로드한 파일 포함)을 발행한다.
+        unit.Output = this.DataView?.Tree?.Source ?? unit.Output;
+
         if (unit.SimulationOn)
         {
             ObserveWriteFailure(this.Context.Engine!.HandleAsync(transport, unit: unit));

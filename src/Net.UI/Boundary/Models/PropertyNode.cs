@@ -669,6 +669,15 @@ public partial class PropertyNode : ObservableObject, IPropertyNode, IDisposable
                 child.RefreshNode();
             }
         }
+
+        // 가상화된 배열은 보이는 페이지의 원소 노드에 전파한다.
+        if (HasChildren && _arrayWindow is not null)
+        {
+            foreach (var node in _arrayWindow.Values)
+            {
+                node.RefreshNode();
+            }
+        }
     }
 
     partial void OnPropertyTypeChanged(Type? value)
