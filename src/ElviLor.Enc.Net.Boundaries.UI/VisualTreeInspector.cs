@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
 
@@ -50,17 +51,20 @@ public static class TypeInspector {
             return pathToTypePairs;
         }
 
-        Stack<(object obj, string path)> stack = new();
+        Stack<(object obj, string path, ImmutableStack<object> owners)> stack = new();
 
-        stack.Push((sample, ""));
+        stack.Push((sample, "", ImmutableStack<object>.Empty));
 
         while (stack.Count > 0) {
 
-            (object obj, string path) = stack.Pop();
+            (object obj, string path, ImmutableStack<object> owners) = stack.Pop();
 
-            if (obj == null) {
+            // 자기 상위 객체를 다시 가리키는 참조(순환)는 펼치지 않는다.
+            if (obj == null || owners.Contains(obj, ReferenceEqualityComparer.Instance)) {
                 continue;
             }
+
+            owners = owners.Push(obj);
 
             if (obj is Array actualArray) {
 
@@ -103,7 +107,7 @@ public static class TypeInspector {
 
                         object? subValue = actualArray.GetValue(index);
 
-                        stack.Push((subValue, currentIndexPath));
+                        stack.Push((subValue, currentIndexPath, owners));
                     }
 
                 }
@@ -151,7 +155,7 @@ public static class TypeInspector {
 
                         object? subValue = member.GetValue(obj);
 
-                        stack.Push((subValue, currentPath));
+                        stack.Push((subValue, currentPath, owners));
                     }
 
                 }

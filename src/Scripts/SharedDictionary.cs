@@ -5,9 +5,9 @@ namespace ElviLor.Enc.Net.UI;
 
 public class SharedDictionary<TKey, TValue> : IDictionary<TKey, TValue> where TKey : notnull
 {
-    private List<TValue> values = new();
+    private List<KeyValuePair<TKey, TValue>> values = new();
     private Dictionary<TKey, TValue> keys = new();
-    public TValue this[TKey key] { get => (keys as IDictionary<TKey, TValue>)[key]; set => (keys as IDictionary<TKey, TValue>)[key] = value; }
+    public TValue this[TKey key] { get => (keys as IDictionary<TKey, TValue>)[key]; set { (keys as IDictionary<TKey, TValue>)[key] = value; var index = IndexOf(key); if( index < 0 ) values.Add(new(key, value)); else values[index] = new(key, value); } }
 
     public ICollection<TKey> Keys => (keys as IDictionary<TKey, TValue>).Keys;
     public ICollection<TValue> Values => (keys as IDictionary<TKey, TValue>).Values;
@@ -17,7 +17,7 @@ public class SharedDictionary<TKey, TValue> : IDictionary<TKey, TValue> where TK
         if( values.Count == 0 ) yield break;
         if( start > values.Count ) start = values.Count;
         var endOffset = Math.Min(start + end, values.Count);
-        for( var i = start; i < endOffset; i++ ) yield return values[i];
+        for( var i = start; i < endOffset; i++ ) yield return values[i].Value;
     }
 
     public int Count => (keys as ICollection<KeyValuePair<TKey, TValue>>).Count;
@@ -26,13 +26,13 @@ public class SharedDictionary<TKey, TValue> : IDictionary<TKey, TValue> where TK
     public void Add(TKey key, TValue value)
     {
         (keys as IDictionary<TKey, TValue>).Add(key, value);
-        values.Add(value);
+        values.Add(new(key, value));
     }
 
     public void Add(KeyValuePair<TKey, TValue> item)
     {
         (keys as ICollection<KeyValuePair<TKey, TValue>>).Add(item);
-        values.Add(item.Value);
+        values.Add(item);
     }
 
     public void Clear()
@@ -53,7 +53,7 @@ public class SharedDictionary<TKey, TValue> : IDictionary<TKey, TValue> where TK
     {
         if( keys.Remove(key, out var item) )
         {
-            values.Remove(item);
+            values.RemoveAt(IndexOf(key));
             return true;
         }
         return false;
@@ -61,9 +61,12 @@ public class SharedDictionary<TKey, TValue> : IDictionary<TKey, TValue> where TK
 
     public bool Remove(KeyValuePair<TKey, TValue> item)
     {
-        values.Remove(item.Value);
-        return (keys as ICollection<KeyValuePair<TKey, TValue>>).Remove(item);
+        if( !(keys as ICollection<KeyValuePair<TKey, TValue>>).Remove(item) ) return false;
+        values.RemoveAt(IndexOf(item.Key));
+        return true;
     }
+
+    private int IndexOf(TKey key) => values.FindIndex(pair => keys.Comparer.Equals(pair.Key, key));
 
     public bool TryGetValue(TKey key, [MaybeNullWhen(false)] out TValue value) => (keys as IDictionary<TKey, TValue>).TryGetValue(key, out value);
 

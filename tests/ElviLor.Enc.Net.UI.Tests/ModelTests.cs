@@ -19,6 +19,11 @@ public class ModelTests
         public Inner[] Items = [new(), new()];
     }
 
+    public class Loop
+    {
+        public Loop? Next;
+    }
+
     [Fact]
     public void TypeInspector_GivesThePropertyPathsAsATree()
     {
@@ -45,6 +50,12 @@ public class ModelTests
         Assert.Equal("Items.[1].Text", text.PropertyPath);
         Assert.Equal(3, text.Depth);
         Assert.True(text.IsPrimitive);
+
+        var loop = new Loop { Next = new Loop() };
+        loop.Next.Next = loop;
+        var back = TypeInspector.GetTypePath(loop)["Next"].Childrens["Next"];
+        Assert.Equal("Next.Next", back.PropertyPath);
+        Assert.Empty(back.Childrens);
     }
 
     [Fact]
@@ -57,6 +68,10 @@ public class ModelTests
         Assert.Equal([1, 3, 4], dictionary.Slice(0, 10));
         Assert.Equal([3], dictionary.Slice(1, 1));
         Assert.Empty(dictionary.Slice(5, 2));
+
+        dictionary["c"] = 5;
+        dictionary["e"] = 6;
+        Assert.Equal([1, 5, 4, 6], dictionary.Slice(0, 10));
     }
 
     [Fact]

@@ -92,18 +92,19 @@ namespace ElviLor.Enc.Net
         [ObservableProperty] 
         ISerializer _binarySerializer = new BinarySerializer(verify: true);
 
-        public Task SaveBinary(string path) => SaveBinaryCoreAsync(path);
+        public Task<bool> SaveBinary(string path) => SaveBinaryCoreAsync(path);
 
-        private async Task SaveBinaryCoreAsync(string path)
+        private async Task<bool> SaveBinaryCoreAsync(string path)
         {
             if (Tree?.Source is not object source || !((IEncoder)BinarySerializer).Encode(source, out var buffer))
-                return;
+                return false;
             using (buffer)
             {
                 await using var fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read, 4096, true);
                 await fileStream.WriteAsync(buffer.WrittenMemory).ConfigureAwait(false);
                 await fileStream.FlushAsync().ConfigureAwait(false);
             }
+            return true;
         }
 
         public async Task LoadBinary(string path)
@@ -160,7 +161,7 @@ namespace ElviLor.Enc.Net
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
                 return;
 
-            var ext = Path.GetExtension(path);
+            var ext = Path.GetExtension(path).ToLowerInvariant();
             switch (ext)
             {
                 case ".json":
@@ -199,7 +200,7 @@ namespace ElviLor.Enc.Net
             var fileName = filePicker.SaveFile(DataFileOption);
             if (!string.IsNullOrWhiteSpace(fileName))
             {
-                var extension = Path.GetExtension(fileName);
+                var extension = Path.GetExtension(fileName).ToLowerInvariant();
                 switch (extension)
                 {
                     case ".json":
@@ -210,8 +211,8 @@ namespace ElviLor.Enc.Net
                         break;
                     }
                     case ".bin":
-                        await this.SaveBinary(fileName);
-                        TouchRecentFile(fileName);
+                        if (await this.SaveBinary(fileName))
+                            TouchRecentFile(fileName);
                         break;
                 }
             }

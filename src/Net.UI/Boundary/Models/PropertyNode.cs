@@ -708,7 +708,7 @@ public partial class PropertyNode : ObservableObject, IPropertyNode, IDisposable
                 cts?.Dispose();
                 _dataLoader?.Dispose();
 
-                if (Children is ListCollectionView list)
+                if (_dataLoader?.Collection is ListCollectionView list)
                 {
                     Application.Current?.Dispatcher?.BeginInvoke(list.DetachFromSourceCollection);
                 }

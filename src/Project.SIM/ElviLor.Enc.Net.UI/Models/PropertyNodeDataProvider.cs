@@ -88,8 +88,8 @@ public class PropertyNodeDataProvider : IDataProvider<IPropertyNode>, IDisposabl
             return null;
 
         return candidates.FirstOrDefault(node =>
-            (node.Name?.Contains(propertyPath, System.StringComparison.CurrentCultureIgnoreCase) ?? false) ||
-            node.PropertyPath.Contains(propertyPath, System.StringComparison.CurrentCultureIgnoreCase));
+            string.Equals(node.Name, propertyPath, System.StringComparison.CurrentCultureIgnoreCase) ||
+            string.Equals(node.PropertyPath, propertyPath, System.StringComparison.CurrentCultureIgnoreCase));
     }
 
     /// <summary>
@@ -171,7 +171,7 @@ public class PropertyNodeDataProvider : IDataProvider<IPropertyNode>, IDisposabl
                 if (candidates != null)
                 {
                     if (exactPath)
-                        items.AddRange(candidates.Where(v => request.Filter[v]));
+                        items.AddRange(candidates.Where(v => request.Filter[v]).Skip(request.Start).Take(request.Length));
                     else
                         items.AddRange(candidates.Where(p => request.Filter[p]).Skip(request.Start).Take(request.Length));
                 }
