@@ -52,7 +52,7 @@ public partial class LoggingViewModel : DisposableViewModelBase
     private RecorderContext _selectedRecorder;
 
     [ObservableProperty]
-    private LimitationObservableConnection<LogEntry> _logEntries;
+    private LimitationObservableCollection<LogEntry> _logEntries;
     [ObservableProperty]
     private string _logFilterText = string.Empty;
     [ObservableProperty]
@@ -63,7 +63,7 @@ public partial class LoggingViewModel : DisposableViewModelBase
         _provider = ContainerProvider.Resolve<IRecorderSettingProvider>();
         _recordingUnits = recordingUnits ?? Array.Empty<IRecordingUnit>();
 
-        LogEntries = new LimitationObservableConnection<LogEntry>(MaxLogEntries);
+        LogEntries = new LimitationObservableCollection<LogEntry>(MaxLogEntries);
         LogCollectionView = CollectionViewSource.GetDefaultView(LogEntries);
         PubCollectionView = CollectionViewSource.GetDefaultView(pubRecorders);
         SubCollectionView = CollectionViewSource.GetDefaultView(subRecorders);

@@ -31,11 +31,11 @@ public partial class MonitoringViewModel : DisposableViewModelBase {
 
     [ObservableProperty]
     [NotNull]
-    private LimitationObservableConnection<LogEntry> _eventLogs;
+    private LimitationObservableCollection<LogEntry> _eventLogs;
 
     [ObservableProperty]
     [NotNull]
-    private LimitationObservableConnection<LogEntry> _histories;
+    private LimitationObservableCollection<LogEntry> _histories;
 
     internal const int MaxLogEntries = 10 * 1000;
 
@@ -69,8 +69,8 @@ public partial class MonitoringViewModel : DisposableViewModelBase {
         this.monitoringUnit = monitoringUnit;
 
         Stats          = [];
-        EventLogs      = new LimitationObservableConnection<LogEntry>(MaxLogEntries);
-        Histories      = new LimitationObservableConnection<LogEntry>(MaxLogEntries);
+        EventLogs      = new LimitationObservableCollection<LogEntry>(MaxLogEntries);
+        Histories      = new LimitationObservableCollection<LogEntry>(MaxLogEntries);
         StatsCollectionView = CollectionViewSource.GetDefaultView(Stats);
 
         InitializeMonitoring();

@@ -4,9 +4,9 @@ using System.Collections.Immutable;
 
 namespace ElviLor.Enc.Net
 {
-    public class LimitationObservableConnection<T> : Presentation.LimitedObservableCollection<T>
+    public class LimitationObservableCollection<T> : Presentation.LimitedObservableCollection<T>
     {
-        public LimitationObservableConnection(int capacity) : base(capacity)
+        public LimitationObservableCollection(int capacity) : base(capacity)
         {
         }
 
