@@ -69,7 +69,7 @@ public partial class RecorderContext : DisposableViewModelBase
             Width = 640,
             Height = 480,
             Title = $"[{RecordingUnit.Name}] Recorder Setting",
-            HostType = "NetUiPopup",
+            HostType = NetUiViewNames.PopupHostType,
             IsDependencyInjection = false
         });
 

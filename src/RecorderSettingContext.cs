@@ -9,7 +9,7 @@ namespace ElviLor.Enc.Net;
 /// <summary>
 /// 녹화 단위의 설정을 편집하기 위한 뷰모델입니다.
 /// </summary>
-[Navigatable("RecorderSettingView")]
+[Navigatable(nameof(RecorderSettingView))]
 public partial class RecorderSettingContext : ObservableObject
 {
     private IRecorderSettingProvider? _provider;

@@ -12,7 +12,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace ElviLor.Enc.Net
 {
-    [Navigatable("SimulationDataView", CacheMode = ViewCacheMode.Required)]
+    [Navigatable(nameof(SimulationDataView), CacheMode = ViewCacheMode.Required)]
     public partial class SimulationDataViewModel : ObservableObject, IDisposable
     {
         private readonly IFilePickerService filePicker;

@@ -36,7 +36,7 @@ public partial class SimulatorViewModel : ObservableObject, IDisposable
         this.LoggingViewModel?.Dispose();
         var viewModel = ViewModelFactory.Create<LoggingViewModel>(Context.Engine.RecordingUnits.ToArray());
         this.LoggingViewModel = viewModel;
-        ShowPopupWithLayout(viewModel, "Simulation Logging", "LoggingView");
+        ShowPopupWithLayout(viewModel, "Simulation Logging", NetUiViewNames.LoggingView);
     }
 
     [RelayCommand]
@@ -51,7 +51,7 @@ public partial class SimulatorViewModel : ObservableObject, IDisposable
         this.MonitoringViewModel?.Dispose();
         var viewModel = ViewModelFactory.Create<MonitoringViewModel>(unit);
         this.MonitoringViewModel = viewModel;
-        ShowPopupWithLayout(viewModel, "Simulation Monitoring", "MonitoringView");
+        ShowPopupWithLayout(viewModel, "Simulation Monitoring", NetUiViewNames.MonitoringView);
     }
 
     private static void ShowPopupWithLayout(INotifyPropertyChanged viewModel, string title, string layoutKey)
@@ -66,7 +66,7 @@ public partial class SimulatorViewModel : ObservableObject, IDisposable
             Width = setting != null && setting.Width > 0 ? setting.Width : 1200,
             Height = setting != null && setting.Height > 0 ? setting.Height : 800,
             Title = title,
-            HostType = "NetUiPopup",
+            HostType = NetUiViewNames.PopupHostType,
             IsDependencyInjection = false
         };
         var ctx = dialogService.TryCreateDialog(viewModel, option);
