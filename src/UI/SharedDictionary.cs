@@ -7,10 +7,10 @@ public class SharedDictionary<TKey, TValue> : IDictionary<TKey, TValue> where TK
 {
     private List<KeyValuePair<TKey, TValue>> values = new();
     private Dictionary<TKey, TValue> keys = new();
-    public TValue this[TKey key] { get => (keys as IDictionary<TKey, TValue>)[key]; set { (keys as IDictionary<TKey, TValue>)[key] = value; var index = IndexOf(key); if( index < 0 ) values.Add(new(key, value)); else values[index] = new(key, value); } }
+    public TValue this[TKey key] { get => keys[key]; set { keys[key] = value; var index = IndexOf(key); if( index < 0 ) values.Add(new(key, value)); else values[index] = new(key, value); } }
 
-    public ICollection<TKey> Keys => (keys as IDictionary<TKey, TValue>).Keys;
-    public ICollection<TValue> Values => (keys as IDictionary<TKey, TValue>).Values;
+    public ICollection<TKey> Keys => keys.Keys;
+    public ICollection<TValue> Values => keys.Values;
 
     public IEnumerable<TValue> Slice(int start, int end)
     {
@@ -20,12 +20,12 @@ public class SharedDictionary<TKey, TValue> : IDictionary<TKey, TValue> where TK
         for( var i = start; i < endOffset; i++ ) yield return values[i].Value;
     }
 
-    public int Count => (keys as ICollection<KeyValuePair<TKey, TValue>>).Count;
+    public int Count => keys.Count;
     public bool IsReadOnly => (keys as ICollection<KeyValuePair<TKey, TValue>>).IsReadOnly;
 
     public void Add(TKey key, TValue value)
     {
-        (keys as IDictionary<TKey, TValue>).Add(key, value);
+        keys.Add(key, value);
         values.Add(new(key, value));
     }
 
@@ -38,20 +38,20 @@ public class SharedDictionary<TKey, TValue> : IDictionary<TKey, TValue> where TK
     public void Clear()
     {
         values.Clear();
-        (keys as ICollection<KeyValuePair<TKey, TValue>>).Clear();
+        keys.Clear();
     }
 
     public bool Contains(KeyValuePair<TKey, TValue> item) => (keys as ICollection<KeyValuePair<TKey, TValue>>).Contains(item);
 
-    public bool ContainsKey(TKey key) => (keys as IDictionary<TKey, TValue>).ContainsKey(key);
+    public bool ContainsKey(TKey key) => keys.ContainsKey(key);
 
     public void CopyTo(KeyValuePair<TKey, TValue>[] array, int arrayIndex) => (keys as ICollection<KeyValuePair<TKey, TValue>>).CopyTo(array, arrayIndex);
 
-    public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => (keys as IEnumerable<KeyValuePair<TKey, TValue>>).GetEnumerator();
+    public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => keys.GetEnumerator();
 
     public bool Remove(TKey key)
     {
-        if( keys.Remove(key, out var item) )
+        if( keys.Remove(key) )
         {
             values.RemoveAt(IndexOf(key));
             return true;
@@ -68,7 +68,7 @@ public class SharedDictionary<TKey, TValue> : IDictionary<TKey, TValue> where TK
 
     private int IndexOf(TKey key) => values.FindIndex(pair => keys.Comparer.Equals(pair.Key, key));
 
-    public bool TryGetValue(TKey key, [MaybeNullWhen(false)] out TValue value) => (keys as IDictionary<TKey, TValue>).TryGetValue(key, out value);
+    public bool TryGetValue(TKey key, [MaybeNullWhen(false)] out TValue value) => keys.TryGetValue(key, out value);
 
-    IEnumerator IEnumerable.GetEnumerator() => (keys as IEnumerable).GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => keys.GetEnumerator();
 }

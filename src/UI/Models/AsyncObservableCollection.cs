@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Windows.Data;
@@ -24,7 +23,7 @@ public class AsyncObservableCollection<T> : ObservableCollection<T>
         }
     }
 
-    public AsyncObservableCollection() => BindingOperations.EnableCollectionSynchronization((IEnumerable) this, this._lock);
+    public AsyncObservableCollection() => BindingOperations.EnableCollectionSynchronization(this, this._lock);
 
     protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
     {
