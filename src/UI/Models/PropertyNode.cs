@@ -143,7 +143,7 @@ public partial class PropertyNode : ObservableObject, IPropertyNode, IDisposable
             return true;
         }
 
-        return t.GetPropertyMembers(BindingFlags.Instance | BindingFlags.Public, true).Length == 0;
+        return t.GetPropertyMembers(publicInstance, true).Length == 0;
     }
     /// <summary>
     /// 속성값을 문자열 표현으로 변환 및 반환한다.
@@ -196,12 +196,10 @@ public partial class PropertyNode : ObservableObject, IPropertyNode, IDisposable
 
             if (PropertyType == typeof(char[]) && value is not null)
             {
-                string inputString = value;
-
                 // Encoding이 지정된 경우 바이트로 변환해 char 배열에 기록
                 if (Root.Encoding is not null)
                 {
-                    byte[] bytes = Root.Encoding.GetBytes(inputString);
+                    byte[] bytes = Root.Encoding.GetBytes(value);
                     if (GetValue() is char[] chars)
                     {
                         for (int i = 0; i < chars.Length; i++)
@@ -218,7 +216,7 @@ public partial class PropertyNode : ObservableObject, IPropertyNode, IDisposable
                     // Encoding이 없는 경우 문자 배열을 직접 갱신
                     if (GetValue() is char[] chars)
                     {
-                        char[] newChars = inputString.ToCharArray();
+                        char[] newChars = value.ToCharArray();
                         for (int i = 0; i < chars.Length; i++)
                         {
                             chars[i] = i < newChars.Length ? newChars[i] : '\0';
@@ -230,15 +228,14 @@ public partial class PropertyNode : ObservableObject, IPropertyNode, IDisposable
             else if (PropertyType == typeof(byte[]) && value is not null)
             {
                 // StringValue 값을 Encoding을 이용해 byte배열로 변환
-                string inputString = value;
                 if (Root.Encoding is not null)
                 {
                     if (GetValue() is byte[] bytes)
                     {
-                        byte[] bytes1 = Root.Encoding.GetBytes(inputString);
+                        byte[] inputBytes = Root.Encoding.GetBytes(value);
                         for (int i = 0; i < bytes.Length; i++)
                         {
-                            bytes[i] = i < bytes1.Length ? bytes1[i] : (byte)0;
+                            bytes[i] = i < inputBytes.Length ? inputBytes[i] : (byte)0;
                         }
                         SetValue(bytes);
                     }
@@ -280,13 +277,13 @@ public partial class PropertyNode : ObservableObject, IPropertyNode, IDisposable
                 else
                 {
                     // 숫자가 아니면 마지막 글자를 char로 변환하여 저장
-                    SetValue(newValue.Length > 0 ? Convert.ToChar(newValue[newValue.Length - 1]) : Convert.ToChar(0));
+                    SetValue(newValue.Length > 0 ? newValue[^1] : '\0');
                 }
 
                 // char[]의 원소가 변경되면 부모의 StringValue 변경을 통지
-                if (Parent is PropertyNode pro && Parent.PropertyType == typeof(char[]))
+                if (Parent is PropertyNode parentNode && Parent.PropertyType == typeof(char[]))
                 {
-                    pro.UpdateProperty(nameof(PropertyNode.StringValue));
+                    parentNode.UpdateProperty(nameof(PropertyNode.StringValue));
                 }
             }
             else
@@ -582,8 +579,7 @@ public partial class PropertyNode : ObservableObject, IPropertyNode, IDisposable
             // InitializeNode를 거치지 않은 노드를 위한 초기화
             if (PropertyType is null)
             {
-                Type? type = Source?.GetType();
-                PropertyType = type;
+                PropertyType = Source?.GetType();
             }
 
             UpdateArrayIndices();
@@ -601,8 +597,8 @@ public partial class PropertyNode : ObservableObject, IPropertyNode, IDisposable
         }
         try
         {
-            var new2 = new CancellationTokenSource();
-            var previous = Interlocked.Exchange(ref cts, new2);
+            var current = new CancellationTokenSource();
+            var previous = Interlocked.Exchange(ref cts, current);
             try { previous?.Cancel(); previous?.Dispose(); }
             catch (ObjectDisposedException) { }
             previousCriteria = criteria;
@@ -610,7 +606,7 @@ public partial class PropertyNode : ObservableObject, IPropertyNode, IDisposable
             if (string.IsNullOrEmpty(criteria))
             {
                 EnsureChildren();
-                await _dataLoader.Load(new2.Token).ConfigureAwait(false);
+                await _dataLoader.Load(current.Token).ConfigureAwait(false);
             }
             else
             {
@@ -621,7 +617,7 @@ public partial class PropertyNode : ObservableObject, IPropertyNode, IDisposable
                     _criteriaFilter = new CriteriaFilter();
                 }
                 _criteriaFilter.Criteria = criteria;
-                await _dataLoader.Load(_criteriaFilter, new2.Token).ConfigureAwait(false);
+                await _dataLoader.Load(_criteriaFilter, current.Token).ConfigureAwait(false);
             }
             
         }

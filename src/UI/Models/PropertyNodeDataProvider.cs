@@ -134,7 +134,7 @@ public class PropertyNodeDataProvider : IDataProvider<IPropertyNode>, IDisposabl
 
     public Task<Page<IPropertyNode>> Query(PageRequest<IPropertyNode> request, CancellationToken token = default)
     {
-        var task = Task.Run(() =>
+        return Task.Run(() =>
         {
             var items = new List<IPropertyNode>();
             var parent = request.Parent;
@@ -178,7 +178,5 @@ public class PropertyNodeDataProvider : IDataProvider<IPropertyNode>, IDisposabl
             }
             return new Page<IPropertyNode>(items, items.Count, request.Page);
         }, token);
-
-        return task;
     }
 }
