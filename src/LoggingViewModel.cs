@@ -115,8 +115,8 @@ public partial class LoggingViewModel : DisposableViewModelBase
                           }, DisposeToken, nameof(LoggingViewModel));
             }
 
-            var setting = _recordingUnits[_recordingUnits.Length - 1];
-            _recordingPath = _provider?.GetSetting(setting)?.RecordingPath ?? setting.RecordingPath;
+            var lastUnit = _recordingUnits[_recordingUnits.Length - 1];
+            _recordingPath = _provider?.GetSetting(lastUnit)?.RecordingPath ?? lastUnit.RecordingPath;
             OnPropertyChanged(nameof(RecordingPath));
         }
     }
@@ -148,9 +148,9 @@ public partial class LoggingViewModel : DisposableViewModelBase
     {
         if (disposing)
         {
-            foreach (var recorders in pubRecorders.Concat(subRecorders))
+            foreach (var recorder in pubRecorders.Concat(subRecorders))
             {
-                recorders.Dispose();
+                recorder.Dispose();
             }
 
             pubRecorders.Clear();

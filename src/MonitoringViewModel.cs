@@ -51,7 +51,7 @@ public partial class MonitoringViewModel : DisposableViewModelBase {
     [ObservableProperty]
     private string _statsFilterText = "";
 
-    private bool OnStatsFilterChanged(object? v) {
+    private bool MatchesStatsFilter(object? v) {
 
         if (string.IsNullOrWhiteSpace(StatsFilterText)) {
             return true;
@@ -81,7 +81,7 @@ public partial class MonitoringViewModel : DisposableViewModelBase {
     /// </summary>
     private void InitializeMonitoring() {
 
-        StatsCollectionView.Filter = OnStatsFilterChanged;
+        StatsCollectionView.Filter = MatchesStatsFilter;
 
         IScheduler scheduler = Schedulers.DispatcherScheduler.Current;
 

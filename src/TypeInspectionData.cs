@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace ElviLor.Enc.Net;
 
 /// <summary>
-/// <see cref="ReflectionBasedMessageInspector"/> 내부에서
+/// <see cref="TypeInspector"/> 내부에서
 /// 각 메시지 타입 분석 결과를 트리 구조로 표현하기 위한 노드 타입입니다.
 /// 각 노드는 특정 속성(Property) 또는 배열 요소에 대한 정보를 담으며,
 /// 부모-자식 관계를 통해 타입의 계층 구조를 표현합니다.
