@@ -53,7 +53,7 @@ public class PropertyNodeDataProvider : IDataProvider<IPropertyNode>, IDisposabl
         }
     }
 
-    private List<IPropertyNode> CollectCandidates(string criteria, out bool exactPath)
+    private List<IPropertyNode> CollectCandidates(string criteria)
     {
         var split = criteria.Split('.');
         var path  = split.Length == 1 ? string.Empty : string.Join('.', split[..^1]);
@@ -62,16 +62,9 @@ public class PropertyNodeDataProvider : IDataProvider<IPropertyNode>, IDisposabl
         lock (_gate)
         {
             if (!_nodeDict.TryGetValue(depth, out var parentDict))
-            {
-                exactPath = false;
                 return null;
-            }
             if (parentDict.TryGetValue(path, out var sameParent))
-            {
-                exactPath = true;
                 return sameParent.Values.ToList();
-            }
-            exactPath = false;
             return parentDict.Values.SelectMany(v => v.Values).ToList();
         }
     }
@@ -83,7 +76,7 @@ public class PropertyNodeDataProvider : IDataProvider<IPropertyNode>, IDisposabl
     /// <returns>IPropertyNode 객체</returns>
     public IPropertyNode FindNode(string propertyPath)
     {
-        var candidates = CollectCandidates(propertyPath, out _);
+        var candidates = CollectCandidates(propertyPath);
         if (candidates == null)
             return null;
 
@@ -124,7 +117,7 @@ public class PropertyNodeDataProvider : IDataProvider<IPropertyNode>, IDisposabl
         }
         else if (request.Filter is ICriteriaFilter criteriaFilter)
         {
-            var candidates = CollectCandidates(criteriaFilter.Criteria, out _);
+            var candidates = CollectCandidates(criteriaFilter.Criteria);
             if (candidates == null) return 0;
             return candidates.Count(v => request.Filter[v]);
         }
@@ -167,14 +160,9 @@ public class PropertyNodeDataProvider : IDataProvider<IPropertyNode>, IDisposabl
             }
             else if (request.Filter is ICriteriaFilter criteriaFilter)
             {
-                var candidates = CollectCandidates(criteriaFilter.Criteria, out var exactPath);
+                var candidates = CollectCandidates(criteriaFilter.Criteria);
                 if (candidates != null)
-                {
-                    if (exactPath)
-                        items.AddRange(candidates.Where(v => request.Filter[v]).Skip(request.Start).Take(request.Length));
-                    else
-                        items.AddRange(candidates.Where(p => request.Filter[p]).Skip(request.Start).Take(request.Length));
-                }
+                    items.AddRange(candidates.Where(v => request.Filter[v]).Skip(request.Start).Take(request.Length));
             }
             return new Page<IPropertyNode>(items, items.Count, request.Page);
         }, token);
